@@ -123,7 +123,7 @@ internal static class CapeStyleRegistry
         catch (Exception e) { log.LogError($"Cape styles unavailable: {e}"); }
     }
 
-    private static bool IsStyled(Material m) =>
+    internal static bool IsStyled(Material m) =>
         m && m.HasProperty("_StyleTex") && m.GetTexture("_StyleTex") &&
         m.HasProperty("_UseStyles") && m.GetFloat("_UseStyles") > .5f;
 
