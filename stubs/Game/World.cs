@@ -48,7 +48,6 @@ public class Container : MonoBehaviour, Interactable, Hoverable
     public bool m_checkGuardStone, m_autoDestroyEmpty;
     public GameObject m_open, m_closed;
     public DropTable m_defaultItems = new();
-    [NonSerialized] bool m_inUse;
     public bool Interact(Humanoid user, bool hold, bool alt)
     {
         if (hold || m_checkGuardStone && !PrivateArea.CheckAccess(transform.position)) return false;
@@ -56,8 +55,7 @@ public class Container : MonoBehaviour, Interactable, Hoverable
         return true;
     }
     public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
-    public void SetInUse(bool inUse) { m_inUse = inUse; if (m_open) m_open.SetActive(inUse); if (m_closed) m_closed.SetActive(!inUse); }
-    public bool IsInUse() => m_inUse;
+    public void SetInUse(bool inUse) { if (m_open) m_open.SetActive(inUse); if (m_closed) m_closed.SetActive(!inUse); }
     public string GetHoverName() => Localization.instance.Localize(m_name);
     public string GetHoverText() => Localization.instance.Localize(m_name + "\n[<color=yellow><b>$KEY_Use</b></color>] $piece_container_open");
 }
@@ -198,7 +196,6 @@ public class TextInput
     public TextReceiver m_receiver;
     public string m_topic;
     public void RequestText(TextReceiver sign, string topic, int charLimit) { m_receiver = sign; m_topic = topic; }
-    public static bool IsVisible() => instance.m_receiver != null;
 }
 
 public class Localization
@@ -206,7 +203,6 @@ public class Localization
     public static Localization instance;
     string m_language = "English";
     public void SetLanguage(string language) => m_language = language;
-    public string GetSelectedLanguage() => m_language;
     public string Localize(string text) => Regex.Replace(text, @"\$([A-Za-z0-9_]+)",
         m => LocalizationManager.Instance.TryTranslate(m_language, m.Groups[1].Value, out var v) ? v : m.Value);
 }

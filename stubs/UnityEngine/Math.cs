@@ -99,8 +99,6 @@ namespace UnityEngine
         public Vector2 min => new(x, y);
         public Vector2 max => new(x + width, y + height);
         public Vector2 size => new(width, height);
-        public float yMin => y;
-        public float yMax => y + height;
         public override string ToString() => $"(x:{x:F2}, y:{y:F2}, width:{width:F2}, height:{height:F2})";
     }
 
@@ -109,8 +107,6 @@ namespace UnityEngine
         public float r, g, b, a;
         public Color(float r, float g, float b, float a = 1) { this.r = r; this.g = g; this.b = b; this.a = a; }
         public static Color white => new(1, 1, 1);
-        public static Color black => new(0, 0, 0);
-        public static Color clear => new(0, 0, 0, 0);
         public static Color operator +(Color x, Color y) => new(x.r + y.r, x.g + y.g, x.b + y.b, x.a + y.a);
         public static Color operator *(Color x, float d) => new(x.r * d, x.g * d, x.b * d, x.a * d);
         public static Color operator *(Color x, Color y) => new(x.r * y.r, x.g * y.g, x.b * y.b, x.a * y.a);
@@ -139,9 +135,7 @@ namespace UnityEngine
         public static float Cos(float f) => MathF.Cos(f);
         public static float Clamp(float v, float lo, float hi) => Math.Clamp(v, lo, hi);
         public static int Clamp(int v, int lo, int hi) => Math.Clamp(v, lo, hi);
-        public static float Clamp01(float v) => Math.Clamp(v, 0, 1);
         public static int RoundToInt(float f) => (int)Math.Round(f);
-        public static int FloorToInt(float f) => (int)Math.Floor(f);
     }
 
     public struct LayerMask

@@ -151,7 +151,6 @@ namespace UnityEngine
             activeSelf0 = value;
             Wake();
         }
-        public bool CompareTag(string t) => tag == t;
         public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
         public Component AddComponent(Type type)
         {
@@ -241,7 +240,6 @@ namespace UnityEngine
         }
         public void InvokeRepeating(string methodName, float time, float repeatRate) =>
             Engine.Timers.Add(new Engine.Timer { Owner = this, Method = methodName, Next = Time.time + time, Rate = repeatRate });
-        public void CancelInvoke() => Engine.Timers.RemoveAll(t => t.Owner == this);
     }
 
     public static class Time

@@ -13,8 +13,6 @@ namespace UnityEngine
         public Quaternion localRotation = Quaternion.identity;
         public Vector3 localScale = Vector3.one;
         public Transform parent { get => parent0; set => SetParent(value); }
-        public int childCount => children.Count;
-        public Transform GetChild(int i) => children[i];
         public IEnumerator GetEnumerator() => children.ToArray().GetEnumerator();
         internal void Attach(Transform p) { parent0 = p; p.children.Add(this); }
         public void SetParent(Transform p) => SetParent(p, true);
