@@ -21,7 +21,6 @@ public class Piece : MonoBehaviour
     public int m_comfort;
     [NonSerialized] long m_creator;
     public long GetCreator() => m_creator;
-    public void SetCreator(long uid) => m_creator = uid;
     [Serializable] public class Requirement { public ItemDrop m_resItem; public int m_amount = 1, m_amountPerLevel = 1; public bool m_recover = true; }
 }
 public class PieceTable : MonoBehaviour { public List<GameObject> m_pieces = new(); }
@@ -94,7 +93,6 @@ public class ItemDrop : MonoBehaviour
     [Serializable] public class ItemData
     {
         public SharedData m_shared = new();
-        public int m_variant;
         public GameObject m_dropPrefab;
         // Not serialisable, so instances share it with their prefab as in the game.
         public class SharedData { public int m_variants; public Sprite[] m_icons = new Sprite[0]; }

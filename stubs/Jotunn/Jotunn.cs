@@ -57,14 +57,13 @@ namespace Jotunn.Managers
         public static PrefabManager Instance { get; } = new();
         public static event Action OnVanillaPrefabsAvailable;
         public static void FireVanillaPrefabsAvailable() => OnVanillaPrefabsAvailable?.Invoke();
-        readonly Dictionary<string, GameObject> clones = new();
-        public GameObject GetPrefab(string name) => clones.TryGetValue(name, out var p) && p ? p : ZNetScene.instance.GetPrefab(name) ?? ObjectDB.instance.GetItemPrefab(name);
+        public GameObject GetPrefab(string name) => ZNetScene.instance.GetPrefab(name);
         public GameObject CreateClonedPrefab(string name, string baseName)
         {
             var source = GetPrefab(baseName);
             if (!source) return null;
             var clone = UnityEngine.Object.Instantiate(source, Engine.PrefabRoot, false);
-            clone.name = name; clones[name] = clone; ZNetScene.instance.m_prefabs.Add(clone);
+            clone.name = name; ZNetScene.instance.m_prefabs.Add(clone);
             return clone;
         }
     }

@@ -53,7 +53,6 @@ namespace UnityEngine
         static GameObject Node(JsonElement e, string name)
         {
             var g = new GameObject(e.TryGetProperty("name", out var n) ? n.GetString() : name);
-            g.SetActive(false);
             Vector3 V(string key, Vector3 fallback) => e.TryGetProperty(key, out var a) ? new Vector3(a[0].GetSingle(), a[1].GetSingle(), a[2].GetSingle()) : fallback;
             g.transform.localPosition = V("pos", Vector3.zero);
             g.transform.localRotation = Quaternion.Euler(V("rot", Vector3.zero));
@@ -65,7 +64,6 @@ namespace UnityEngine
             }
             if (e.TryGetProperty("children", out var c))
                 foreach (var child in c.EnumerateArray()) Node(child, "").transform.SetParent(g.transform, false);
-            g.SetActive(true);
             return g;
         }
     }

@@ -73,7 +73,6 @@ namespace UnityEngine
     public struct Matrix4x4
     {
         internal Num.Matrix4x4 m;
-        public static Matrix4x4 identity => new() { m = Num.Matrix4x4.Identity };
         public static Matrix4x4 TRS(Vector3 p, Quaternion q, Vector3 s) => new()
         { m = Num.Matrix4x4.CreateScale(s.N) * Num.Matrix4x4.CreateFromQuaternion(q.N) * Num.Matrix4x4.CreateTranslation(p.N) };
         public Matrix4x4 inverse { get { Num.Matrix4x4.Invert(m, out var i); return new() { m = i }; } }
@@ -87,7 +86,6 @@ namespace UnityEngine
         public Bounds(Vector3 center, Vector3 size) { this.center = center; this.size = size; }
         public Vector3 extents => size * .5f;
         public Vector3 min => center - extents;
-        public Vector3 max => center + extents;
     }
 
     public struct Rect
@@ -97,7 +95,6 @@ namespace UnityEngine
         public static Rect MinMaxRect(float xmin, float ymin, float xmax, float ymax) => new(xmin, ymin, xmax - xmin, ymax - ymin);
         public Vector2 center => new(x + width / 2, y + height / 2);
         public Vector2 min => new(x, y);
-        public Vector2 max => new(x + width, y + height);
         public Vector2 size => new(width, height);
         public override string ToString() => $"(x:{x:F2}, y:{y:F2}, width:{width:F2}, height:{height:F2})";
     }

@@ -154,16 +154,6 @@ namespace UnityEngine
         public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
         public Component AddComponent(Type type)
         {
-            if (type == typeof(RectTransform) && transform is not RectTransform)
-            {
-                var r = new RectTransform { gameObject = this, localPosition = transform.localPosition, localRotation = transform.localRotation, localScale = transform.localScale };
-                var parent = transform.parent;
-                foreach (var child in transform.children.ToArray()) child.Attach(r);
-                transform.SetParent(null, false);
-                components[components.IndexOf(transform)] = r; transform = r;
-                if (parent) r.Attach(parent);
-                return r;
-            }
             var c = (Component)Activator.CreateInstance(type, true);
             c.gameObject = this; components.Add(c);
             Wake();
@@ -245,7 +235,6 @@ namespace UnityEngine
     public static class Time
     {
         public static float time { get; internal set; }
-        public static float deltaTime => Engine.Step;
     }
 
     // Stand-in only: the prefab root, frames and the life-cycle calls.

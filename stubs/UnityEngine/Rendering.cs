@@ -9,7 +9,7 @@ namespace UnityEngine.Rendering { public enum GraphicsDeviceType { Null = 4, Vul
 namespace UnityEngine
 {
     public enum TextureFormat { RGB24 = 3, RGBA32 = 4, ARGB32 = 5, DXT5 = 12 }
-    public enum FilterMode { Point, Bilinear, Trilinear }
+    public enum FilterMode { Point, Bilinear }
     public enum TextureWrapMode { Repeat, Clamp, Mirror }
     public enum RenderTextureFormat { ARGB32 }
     public enum RenderTextureReadWrite { Default, Linear, sRGB }
@@ -190,14 +190,13 @@ namespace UnityEngine
     public class Renderer : Component
     {
         Material[] materials0 = new Material[0];
-        public bool enabled = true;
         public Material[] sharedMaterials { get => (Material[])materials0.Clone(); set => materials0 = (Material[])value.Clone(); }
         public Material sharedMaterial { get => materials0.FirstOrDefault(); set => materials0 = new[] { value }; }
     }
     public sealed class MeshRenderer : Renderer { }
     public sealed class SkinnedMeshRenderer : Renderer { public Mesh sharedMesh; public Transform[] bones = new Transform[0]; }
     public sealed class MeshFilter : Component { public Mesh sharedMesh; }
-    public class Collider : Component { public bool enabled = true; public LayerMask excludeLayers; }
+    public class Collider : Component { public LayerMask excludeLayers; }
     public sealed class BoxCollider : Collider { public Vector3 center, size = Vector3.one; }
     public sealed class MeshCollider : Collider { public Mesh sharedMesh; public bool convex; }
     public sealed class LODGroup : Component { }

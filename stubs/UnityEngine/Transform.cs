@@ -12,10 +12,9 @@ namespace UnityEngine
         public Vector3 localPosition;
         public Quaternion localRotation = Quaternion.identity;
         public Vector3 localScale = Vector3.one;
-        public Transform parent { get => parent0; set => SetParent(value); }
+        public Transform parent => parent0;
         public IEnumerator GetEnumerator() => children.ToArray().GetEnumerator();
         internal void Attach(Transform p) { parent0 = p; p.children.Add(this); }
-        public void SetParent(Transform p) => SetParent(p, true);
         public void SetParent(Transform p, bool worldPositionStays)
         {
             Vector3 position = this.position, scale = lossyScale;
@@ -43,8 +42,6 @@ namespace UnityEngine
             set => localRotation = parent0 ? Quaternion.Inverse(parent0.rotation) * value : value;
         }
         public Vector3 right => rotation * Vector3.right;
-        public Vector3 up => rotation * Vector3.up;
-        public Vector3 forward => rotation * Vector3.forward;
         public Vector3 TransformPoint(Vector3 p) => localToWorldMatrix.MultiplyPoint3x4(p);
         public Vector3 InverseTransformPoint(Vector3 p) => worldToLocalMatrix.MultiplyPoint3x4(p);
         public Matrix4x4 localToWorldMatrix => parent0 ? parent0.localToWorldMatrix * Matrix4x4.TRS(localPosition, localRotation, localScale) : Matrix4x4.TRS(localPosition, localRotation, localScale);
