@@ -59,7 +59,7 @@ namespace ClanholdDecor
             }
             var rim=counts.Where(e=>e.Value==1).Select(e=>new[]{(int)(e.Key>>32),(int)(e.Key&0xffffffff)}).ToArray();
             if(rim.Length==0)throw new Exception("Cape has no cloth edge");
-            int top=rim.SelectMany(e=>e).OrderByDescending(i=>distance[i]).First();
+            int top=rim.SelectMany(e=>e).OrderByDescending(i=>v[i]).First();
             float hem=Enumerable.Range(0,count).Where(i=>cloth[i]).Min(i=>v[i]);
             // The bottom reference is the widest vertex within 0.03 of the lowest cloth v, so
             // Distance is clamped to heights the rim actually spans.

@@ -133,6 +133,9 @@ public class StyleTests
         }
         Assert.Equal(new[] { .5f, .0225f }, layout[40..]);
         Assert.Equal(.97f, CapeLayout.Centre(x, u, v, tri, -.3f, .001f)[8], 4);
+        // Cloth that widens toward the hem still stretches each row out to its own edge.
+        var wide = CapeLayout.Centre(x, u.Select((a, i) => .5f - (.5f - a) * (2 - v[i])).ToArray(), v, tri, .3f, .001f);
+        for (var i = 0; i < 42; i++) Assert.Equal(layout[i], wide[i], 4);
         Assert.Throws<Exception>(() => CapeLayout.Centre(x, u[..20], v, tri, .3f, .001f));
         Assert.Throws<Exception>(() => CapeLayout.Centre(x, u, v, tri[..^1], .3f, .001f));
         Assert.Throws<Exception>(() => CapeLayout.Centre(x, u, v, tri, .0005f, .001f));
