@@ -29,13 +29,11 @@ namespace ClanholdDecor
                 var donor=bundle.LoadAsset<GameObject>("assets/prefabs/clan_barrel_visual.prefab");
                 if(!donor)throw new InvalidOperationException("Barrel visual missing in bundle");
                 CustomLocalization loc=LocalizationManager.Instance.GetLocalization();
-                var de="German";
-                loc.AddTranslation(ref de,new System.Collections.Generic.Dictionary<string,string>{
+                loc.AddTranslation("German",new System.Collections.Generic.Dictionary<string,string>{
                     ["clanhold_barrel"]="Clan-Vorratsfass",
                     ["clanhold_barrel_description"]="Kleines Lagerfass. 16 Fächer. Gebogenes Beschriftungsfeld.",
                     ["clanhold_barrel_label_prompt"]="Fassbeschriftung (32 Zeichen)"});
-                var en="English";
-                loc.AddTranslation(ref en,new System.Collections.Generic.Dictionary<string,string>{
+                loc.AddTranslation("English",new System.Collections.Generic.Dictionary<string,string>{
                     ["clanhold_barrel"]="Clan storage barrel",
                     ["clanhold_barrel_description"]="Small storage barrel. 16 slots. Curved label board.",
                     ["clanhold_barrel_label_prompt"]="Barrel label (32 characters)"});

@@ -38,9 +38,9 @@ public sealed class Plugin:BaseUnityPlugin{
  /// </summary>
  AssetBundle bundle;bool attempted;
  void Awake(){
-  var t=LocalizationManager.Instance.GetLocalization();
-  string t0="English";t.AddTranslation(ref t0,new(){["clanhold_crate"]="Clan storage crate",["clanhold_crate_description"]="Front-access storage. 32 slots. Stackable.",["clanhold_label_edit"]="Edit label",["clanhold_label_prompt"]="Crate label (32 characters)",["clanhold_label_invalid"]="Use at most 32 visible characters. Color tags allowed; no other formatting or line breaks.",["clanhold_label_rejected"]="Label not saved: access, distance or text changed. Please reopen the label."});
-  string t1="German";t.AddTranslation(ref t1,new(){["clanhold_crate"]="Clan-Lagerkiste",["clanhold_crate_description"]="Lager mit Frontzugriff. 32 Fächer. Stapelbar.",["clanhold_label_edit"]="Beschriften",["clanhold_label_prompt"]="Kistenbeschriftung (32 Zeichen)",["clanhold_label_invalid"]="Maximal 32 sichtbare Zeichen. Farbtags erlaubt; keine andere Formatierung oder Zeilenumbrüche.",["clanhold_label_rejected"]="Nicht gespeichert: Zugriff, Entfernung oder Text geändert. Beschriftung erneut öffnen."});
+  var localization=LocalizationManager.Instance.GetLocalization();
+  localization.AddTranslation("English",new(){["clanhold_crate"]="Clan storage crate",["clanhold_crate_description"]="Front-access storage. 32 slots. Stackable.",["clanhold_label_edit"]="Edit label",["clanhold_label_prompt"]="Crate label (32 characters)",["clanhold_label_invalid"]="Use at most 32 visible characters. Color tags allowed; no other formatting or line breaks.",["clanhold_label_rejected"]="Label not saved: access, distance or text changed. Please reopen the label."});
+  localization.AddTranslation("German",new(){["clanhold_crate"]="Clan-Lagerkiste",["clanhold_crate_description"]="Lager mit Frontzugriff. 32 Fächer. Stapelbar.",["clanhold_label_edit"]="Beschriften",["clanhold_label_prompt"]="Kistenbeschriftung (32 Zeichen)",["clanhold_label_invalid"]="Maximal 32 sichtbare Zeichen. Farbtags erlaubt; keine andere Formatierung oder Zeilenumbrüche.",["clanhold_label_rejected"]="Nicht gespeichert: Zugriff, Entfernung oder Text geändert. Beschriftung erneut öffnen."});
   // Registration must wait for this event because cloning and Donor both look up the game's
   // prefabs, which do not exist yet during Awake.
   PrefabManager.OnVanillaPrefabsAvailable+=RegisterCrate;
@@ -174,7 +174,7 @@ internal static class RavenThroneRegistry{
    var localization=LocalizationManager.Instance.GetLocalization();
    // The name is chosen by the throne's index i from the matching language array, e.g. index 1
    // gives "Raven Seat" or "Rabensitz".
-   foreach(string lang in new[]{"German","English"}){string language=lang;localization.AddTranslation(ref language,new(){[id]=lang=="German"?new[]{"Rabenmantel","Rabensitz","Rabenhain"}[i]:new[]{"Raven Mantle","Raven Seat","Raven Grove"}[i],[id+"_description"]=lang=="German"?"Geschnitzter Rabenthron. Komfort wie der normale Thron.":"Carved raven throne. Same comfort as the standard throne."});}
+   foreach(string language in new[]{"German","English"})localization.AddTranslation(language,new(){[id]=language=="German"?new[]{"Rabenmantel","Rabensitz","Rabenhain"}[i]:new[]{"Raven Mantle","Raven Seat","Raven Grove"}[i],[id+"_description"]=language=="German"?"Geschnitzter Rabenthron. Komfort wie der normale Thron.":"Carved raven throne. Same comfort as the standard throne."});
    // Copies the game's throne recipe item by item, with no per-level amount and each item
    // recoverable.
    var piece=root.GetComponent<Piece>();var reqs=piece.m_resources.Select(r=>new RequirementConfig(r.m_resItem.gameObject.name,r.m_amount,0,true)).ToArray();

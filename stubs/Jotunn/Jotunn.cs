@@ -46,7 +46,6 @@ namespace Jotunn.Entities
             if (!Languages.TryGetValue(language, out var table)) Languages[language] = table = new();
             foreach (var e in entries) table[e.Key] = e.Value;
         }
-        public void AddTranslation(ref string language, Dictionary<string, string> entries) => AddTranslation(language, entries);
     }
 }
 
