@@ -79,7 +79,7 @@ internal static class CapeStyleRegistry
                 bundle.LoadAsset<Texture2D>($"assets/textures/shields/tower/{id}.png")).ToArray();
             if (sources.Any(t => !t))
                 throw new Exception("Cape motif missing in bundle");
-            CapeStyleRegistry.original = renderer.sharedMesh;
+            original = renderer.sharedMesh;
             centred = Centre(original, renderer.bones);
             foreach (var cloth in skin.GetComponentsInChildren<MagicaCloth>(true))
             {
@@ -93,7 +93,7 @@ internal static class CapeStyleRegistry
             var added = shared.m_icons.ToList();
             for (var i = 0; i < Designs.Length; i++)
                 added.Add(Headless ? shared.m_icons[0] : Icon(
-                    ShieldStyleRegistry.Read(sources![i]), Designs[i]));
+                    ShieldStyleRegistry.Read(sources[i]), Designs[i]));
             var harmony = new Harmony("quadatix.clanholddecor.cape-styles");
             harmony.Patch(AccessTools.Method(typeof(ItemStyle), "Setup"),
                 prefix: new HarmonyMethod(typeof(CapeStyleRegistry), nameof(BeforeStyle)));
@@ -134,7 +134,7 @@ internal static class CapeStyleRegistry
     /// its icon array is the very array installed by Register.
     /// </summary>
     internal static bool IsCustomItem(ItemDrop.ItemData item) =>
-        Ready && item != null && ((bool)item.m_dropPrefab &&
+        Ready && item != null && (item.m_dropPrefab &&
             Utils.GetPrefabName(item.m_dropPrefab) == Item || item.m_shared.m_icons == icons);
 
     /// <summary>
@@ -228,7 +228,7 @@ internal static class CapeStyleRegistry
         if (Painted.TryGetValue(key, out var painted)) return painted;
         if (!Atlases.TryGetValue(design, out var atlas))
         {
-            atlas = BuildAtlas(ShieldStyleRegistry.Read(sources![design]));
+            atlas = BuildAtlas(ShieldStyleRegistry.Read(sources[design]));
             atlas.name = $"clan_cape_{Designs[design]}";
             Atlases.Add(design, atlas);
         }

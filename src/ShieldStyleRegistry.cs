@@ -146,7 +146,7 @@ internal static class ShieldStyleRegistry
     {
         if (!Ready || item == null) return null;
         foreach (var shield in Added)
-            if ((bool)item.m_dropPrefab && Utils.GetPrefabName(item.m_dropPrefab) == shield.Name ||
+            if (item.m_dropPrefab && Utils.GetPrefabName(item.m_dropPrefab) == shield.Name ||
                 item.m_shared.m_icons == shield.Icons)
                 return index >= shield.First && index < shield.First + Designs.Length ?
                     $"$clan_sail_{Designs[index - shield.First]}" : null;

@@ -52,7 +52,7 @@ public sealed class ShipFigureheadSelector : MonoBehaviour
         view.Register<long, string, int>(Rpc, Receive);
         // Only a refusal from the current owner shows the retry message; an accepted change needs
         // no handling here because Update picks up the stored value.
-        view.Register<bool>(Reply, (sender, ok) => { if (view.IsValid() && sender == view.GetZDO().GetOwner() && !ok && Player.m_localPlayer) ((Character)Player.m_localPlayer).Message(MessageHud.MessageType.Center, "$clan_head_retry", 0, null); });
+        view.Register<bool>(Reply, (sender, ok) => { if (view.IsValid() && sender == view.GetZDO().GetOwner() && !ok && Player.m_localPlayer) Player.m_localPlayer.Message(MessageHud.MessageType.Center, "$clan_head_retry"); });
         ready = true;
         Apply(Normalize(view.GetZDO().GetString(Key, Designs[0])));
     }
