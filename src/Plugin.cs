@@ -56,7 +56,7 @@ public sealed class Plugin:BaseUnityPlugin{
   var p=PrefabManager.Instance.GetPrefab(prefab);if(!p)throw new InvalidOperationException("Missing material donor prefab: "+prefab);
   var m=p.GetComponentsInChildren<Renderer>(true).SelectMany(r=>r.sharedMaterials).FirstOrDefault(x=>x&&x.name.Replace(" (Instance)","")==name);
   if(!m)throw new InvalidOperationException("Missing donor material: "+prefab+"/"+name);
-  var o=new Material(m){name="clanhold_"+name};foreach(var p0 in o.GetTexturePropertyNames()){o.SetTextureScale(p0,Vector2.one);o.SetTextureOffset(p0,Vector2.zero);}return o;
+  var o=new Material(m){name="clanhold_"+name};foreach(var property in o.GetTexturePropertyNames()){o.SetTextureScale(property,Vector2.one);o.SetTextureOffset(property,Vector2.zero);}return o;
  }
  void RegisterCrate(){
   // Unsubscribing, together with the attempted flag, keeps a second firing of the event from
@@ -159,11 +159,11 @@ internal static class RavenThroneRegistry{
    // The model must contain exactly one attach_sit and one front_direction, or Single throws. If
    // the front marker lies behind the root (negative z), the model is turned 180° so it faces +z,
    // and the seat check below measures the turned model.
-   var vanillaSit=visual.GetComponentsInChildren<Transform>(true).Single(t=>t.name=="attach_sit");var front=visual.GetComponentsInChildren<Transform>(true).Single(t=>t.name=="front_direction");if(root.transform.InverseTransformPoint(front.position).z<0)visual.transform.localRotation=Quaternion.Euler(0,180,0);
+   var modelSit=visual.GetComponentsInChildren<Transform>(true).Single(t=>t.name=="attach_sit");var front=visual.GetComponentsInChildren<Transform>(true).Single(t=>t.name=="front_direction");if(root.transform.InverseTransformPoint(front.position).z<0)visual.transform.localRotation=Quaternion.Euler(0,180,0);
    var attachObject=new GameObject("attach_sit_runtime");attachObject.transform.SetParent(root.transform,false);attachObject.transform.localPosition=attach;attachObject.transform.localRotation=attachRotation;
    // The model's own seat marker must lie within 2 cm of the recorded seat point, otherwise this
    // throne is not registered.
-   if(Vector3.Distance(root.transform.InverseTransformPoint(vanillaSit.position),attach)>.02f)throw new Exception("Throne geometry attachment differs from native character root");
+   if(Vector3.Distance(root.transform.InverseTransformPoint(modelSit.position),attach)>.02f)throw new Exception("Throne geometry attachment differs from native character root");
    var chair=root.GetComponent<Chair>();chair.m_attachPoint=attachObject.transform;chair.m_name="$"+id;chair.m_detachOffset=new(0,.1f,1.15f);chair.m_useDistance=2;
    Wear(root,visual,new(0,.65f,0));
    // Seat block from height 0 to 0.44, and a 2.1-unit back panel from about 0.43 to 2.53 set 0.308
