@@ -85,7 +85,7 @@ namespace ClanholdDecor
                 // example distance 0.1 with half-width 0.2 and sign +1 gives u 0.5 - 0.5 * 0.47 =
                 // 0.265.
                 int sign=Math.Abs(x[i])<=eps?0:Math.Sign(x[i])*Math.Sign(leftX);
-                output[i*2]=.5f-sign*(half>0?Math.Min(1,distance[i]/half):0)*Half;
+                output[i*2]=ArtCentre-sign*(half>0?Math.Min(1,distance[i]/half):0)*Half;
                 output[i*2+1]=V0+v[i]*SV;
                 if(output[i*2+1]<Plain||output[i*2+1]>1)throw new Exception("Cape layout exceeds the style tile");
             }
