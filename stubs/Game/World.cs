@@ -163,10 +163,7 @@ public class Ship : MonoBehaviour
     void Start() { }
 }
 
-public class Character : MonoBehaviour
-{
-    public virtual void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null) { }
-}
+public class Character : MonoBehaviour { }
 public class Humanoid : Character { }
 public class Player : Humanoid
 {
@@ -177,7 +174,7 @@ public class Player : Humanoid
     void OnDestroy() => s_players.Remove(this);
     public static List<Player> GetAllPlayers() => s_players;
     public long GetPlayerID() => m_playerID;
-    public override void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null)
+    public void Message(MessageHud.MessageType type, string msg)
     {
         StandIn.Messages.Add(msg);
         Console.WriteLine("[Message " + type + "] " + Localization.instance.Localize(msg));
